@@ -22,6 +22,7 @@ internal sealed class AppSettings
 	public string Hotkey { get; set; } = "Alt+Space";
 	public string? PortablePath { get; set; }
 	public bool CheckUpdates { get; set; } = true;
+	public string UpdateUrl { get; set; } = Installer.DownloadPage + "latest.json";
 
 	[JsonIgnore]
 	public bool ShowOnStart { get; private set; }
