@@ -17,7 +17,7 @@ public sealed class LauncherTests : IDisposable
 
     public void Dispose()
     {
-        form.ExitApp();
+        form.SuspendHotkey();
         form.Dispose();
     }
 
