@@ -47,10 +47,7 @@ internal static class Installer
 	/// copy IS the installed one, or for scripted launches with args.</summary>
 	public static bool ShouldOfferSetup(string[] args)
 	{
-		if (args.Contains("--setup"))
-		{
-			return true;
-		}
+		if (args.Contains("--setup")) return true;
 		if (IsRunningInstalled || args.Any(a => a.StartsWith("--")))
 		{
 			return false;
