@@ -178,7 +178,7 @@ internal sealed class LauncherForm : Form
 
     public void ExitApp()
     {
-        Native.UnregisterHotKey(Handle, HotkeyId);
+        SuspendHotkey();
         tray?.Dispose();
         Application.Exit();
     }
@@ -195,7 +195,7 @@ internal sealed class LauncherForm : Form
     /// holds it, the old one stays.</summary>
     public bool TrySetHotkey(string hotkey)
     {
-        Native.UnregisterHotKey(Handle, HotkeyId);
+        SuspendHotkey();
         if (!Register(hotkey))
         {
             ResumeHotkey();
