@@ -55,11 +55,11 @@ internal static class Program
 
         // Single instance: a second launch should bring the running one forward,
         // not start a second launcher.
-        using var mutex = new Mutex(true, "Toieba.SingleInstance", out var first);
+        using var mutex = new Mutex(true, Installer.MutexName, out var first);
 
         // Named events let OTHER invocations drive the running window.
-        using var toggle = new EventWaitHandle(false, EventResetMode.AutoReset, "Toieba.Show");
-        using var quit = new EventWaitHandle(false, EventResetMode.AutoReset, "Toieba.Quit");
+        using var toggle = new EventWaitHandle(false, EventResetMode.AutoReset, Installer.ShowEventName);
+        using var quit = new EventWaitHandle(false, EventResetMode.AutoReset, Installer.QuitEventName);
 
         if (!first)
         {
