@@ -158,16 +158,16 @@ internal sealed class AppSettings
 			switch (part.ToLowerInvariant())
 			{
 				case "alt":
-					modifiers |= 0x0001; // MOD_ALT
+					modifiers |= Native.MOD_ALT;
 					break;
 				case "ctrl" or "control":
-					modifiers |= 0x0002; // MOD_CONTROL
+					modifiers |= Native.MOD_CONTROL;
 					break;
 				case "shift":
-					modifiers |= 0x0004; // MOD_SHIFT
+					modifiers |= Native.MOD_SHIFT;
 					break;
 				case "win" or "windows":
-					modifiers |= 0x0008; // MOD_WIN
+					modifiers |= Native.MOD_WIN;
 					break;
 				default:
 					if (key != 0 || !Enum.TryParse(part, true, out Keys k))
