@@ -75,14 +75,14 @@ internal static class Native
             return;                       // the easy case worked
 
         var me = GetCurrentThreadId();
-        var fgProcess = GetWindowThreadProcessId(GetForegroundWindow(), 0);
-        if (fgProcess == 0 || fgProcess == me)
+        var fgThread = GetWindowThreadProcessId(GetForegroundWindow(), 0);
+        if (fgThread == 0 || fgThread == me)
             return;
 
-        AttachThreadInput(me, fgProcess, true);
+        AttachThreadInput(me, fgThread, true);
         BringWindowToTop(hwnd);
         SetForegroundWindow(hwnd);
-        AttachThreadInput(me, fgProcess, false);
+        AttachThreadInput(me, fgThread, false);
     }
 
     [DllImport("kernel32.dll")]
